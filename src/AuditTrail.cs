@@ -176,7 +176,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 				int version = -1;
 				// The open is trailed only if the batch on disk already carries a trail. In that
 				// case the trail path and version are taken from it.
-				bool enable = ComplianceUtils.IsBatchAuditTrail((string)parameters[0], (string)parameters[1], out audittrailPath, out version);
+				bool enable = ComplianceUtils.IsBatchAuditTrail((string)parameters[0], (string)parameters[1], ref audittrailPath, ref version);
 				if (enable)
 					{
 					CheckPreCommandCondition(e.Command as IComplianceLightCommand);

@@ -270,12 +270,12 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
             catch (IOException exc)
             {
                 Trace.WriteLineIf(ComplianceTrace.TraceError, exc, CatError);
-                throw new AuditTrailException(Resources.Exp_AuditTrailFileCreateError, exc);
+                throw new AuditTrailException(string.Format(Resources.Exp_AuditTrailFileCreateError, m_path), exc);
             }
             catch (UnauthorizedAccessException exc)
             {
                 Trace.WriteLineIf(ComplianceTrace.TraceError, exc, CatError);
-                throw new AuditTrailException(Resources.Exp_AuditTrailFileCreateError, exc);
+                throw new AuditTrailException(string.Format(Resources.Exp_AuditTrailFileCreateError, m_path), exc);
             }
             catch (Exception exc)
             {
@@ -439,12 +439,12 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
             catch (IOException exc)
             {
                 Trace.WriteLineIf(ComplianceTrace.TraceError, exc, CatError);
-                throw new AuditTrailException(Resources.Exp_AuditTrailFileCreateError, exc);
+                throw new AuditTrailException(string.Format(Resources.Exp_AuditTrailFileCreateError, m_saveAsPath), exc);
             }
             catch (UnauthorizedAccessException exc)
             {
                 Trace.WriteLineIf(ComplianceTrace.TraceError, exc, CatError);
-                throw new AuditTrailException(Resources.Exp_AuditTrailFileCreateError, exc);
+                throw new AuditTrailException(string.Format(Resources.Exp_AuditTrailFileCreateError, m_saveAsPath), exc);
             }
             catch (Exception exc)
             {

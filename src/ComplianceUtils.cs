@@ -153,7 +153,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 			// Throws FormatException on input that is not Base64; nothing here catches it.
 			byte[] data = Convert.FromBase64String(encrypted);
 			CspParameters csp = new CspParameters();
-			csp.KeyContainerName = "MassHunterQuant";
+			csp.KeyContainerName = KeyContainerName;
 			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
 			{
 				// false selects PKCS#1 v1.5 padding, which must match how the password was
@@ -171,6 +171,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 		}
 
 		private const string CatError = "[ERROR] ComplianceUtils";
+		internal const string KeyContainerName = "MassHunterQuant";
 		#endregion
 	}
 }
