@@ -116,8 +116,9 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 			{
 			if (m_dataset != null)
 				throw new AuditTrailException(Properties.Resources.Exp_AuditTrailLocked);
-			m_dataset = new AuditTrailDataSet();
-			m_file.Load(m_dataset);
+			AuditTrailDataSet dataset = new AuditTrailDataSet();
+			m_file.Load(dataset);
+			m_dataset = dataset;
 			return m_dataset;
 			}
 

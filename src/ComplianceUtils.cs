@@ -53,7 +53,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 		{
 			try
 			{
-				using (FileStream stream = new FileStream(batchFilePath, FileMode.Open, FileAccess.Read))
+				using (FileStream stream = new FileStream(batchFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				using (BinaryReader binReader = new BinaryReader(stream))
 				{
 					// file type

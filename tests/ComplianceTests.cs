@@ -121,6 +121,8 @@ namespace Security.Tests
 		[Fact]
 		public void LockedTrailIsViewedAndCommented()
 		{
+			// No batch is open, so there is no trail to load; the failed lock must not hold it.
+			Assert.Throws<ArgumentNullException>(() => m_compliance.LockAuditTrail());
 			CreateSavedBatch(Batch);
 			Run(new CmdOpenBatchTable(m_folder, Batch, false));
 			AuditTrailDataSet trail = m_compliance.LockAuditTrail();
