@@ -173,15 +173,15 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 			else if (e.Command is CmdOpenBatchTable)
 				{
 				parameters = e.Command.GetParameters(); // Path, Comments, readonly?
-				string audittrailPath = null;
+				string batchHashCode = null;
 				int version = -1;
 				// The open is trailed only if the batch on disk already carries a trail. In that
-				// case the trail path and version are taken from it.
-				bool enable = ComplianceUtils.IsBatchAuditTrail((string)parameters[0], (string)parameters[1], ref audittrailPath, ref version);
+				// case the batch hash and schema version are taken from it.
+				bool enable = ComplianceUtils.IsBatchAuditTrail((string)parameters[0], (string)parameters[1], ref batchHashCode, ref version);
 				if (enable)
 					{
 					CheckPreCommandCondition(e.Command as IComplianceLightCommand);
-					m_file.BeforeOpen((string)parameters[0], (string)parameters[1], (bool)parameters[2], audittrailPath, version);
+					m_file.BeforeOpen((string)parameters[0], (string)parameters[1], (bool)parameters[2], batchHashCode, version);
 					}
 				}
 			else if (e.Command is CmdSaveBatchTableAs)

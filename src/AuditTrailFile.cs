@@ -546,16 +546,16 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 
                 bool hashCodeFound = false;
                 string hashCode = null;
-                int taskType = 0, messageType = 0, version = 0, size = 0;
-                byte[] buf = null;
+                int fileVersion = 0, fileType = 0, schemaVersion = 0, numSubFiles = 0;
+                byte[] hashBytes = null;
                 // Binary batch files are tried first; when the header cannot be read, the batch is
                 // read as XML and its hash taken from the QuantitationDataSet element.
                 using (Stream batchStream = new FileStream(targetBatchFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (BinaryReader reader = new BinaryReader(batchStream))
                 {
-                    if (BinaryBatch.ReadFileHeader(ref taskType, ref messageType, ref version, ref size, ref buf, reader))
+                    if (BinaryBatch.ReadFileHeader(ref fileVersion, ref fileType, ref schemaVersion, ref numSubFiles, ref hashBytes, reader))
                     {
-                        hashCode = XmlHashWriter.BytesToString(buf);
+                        hashCode = XmlHashWriter.BytesToString(hashBytes);
                         hashCodeFound = true;
                     }
                 }
