@@ -81,12 +81,11 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 			try
 				{
 				// For user validation, we have to handle it specially
-				ICompliance icompliance = m_compliance;
 				// A validation done for this command is logged as a separate entry, and it is
 				// written before the command's own entry.
-				if (icompliance.UserValidationExecuted)
+				if (m_compliance.UserValidationExecuted)
 					{
-					m_file.AddUserValidationEntry(m_compliance.CommandPrincipal.User, icompliance.UserValidated);
+					m_file.AddUserValidationEntry(m_compliance.CommandPrincipal.User, m_compliance.UserValidated);
 					}
 
 				m_file.AddEntry(m_compliance.CommandPrincipal.User, command, exception, reason);
@@ -140,12 +139,11 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 				throw new AuditTrailException(Properties.Resources.Exp_AuditTrailLocked);
 
 			// They must validate user name and password
-			ICompliance icompliance = m_compliance;
-			if (icompliance.UserValidationRequired(command.Name) && !m_compliance.UserValidated)
+			if (m_compliance.UserValidationRequired(command.Name) && !m_compliance.UserValidated)
 				throw new AuditTrailException(Properties.Resources.Exp_ValidUserNameAndPasswordRequired);
 
 			// They must enter a reason
-			if (icompliance.CommandReasonRequired(command.Name) && String.IsNullOrEmpty(icompliance.CommandReason))
+			if (m_compliance.CommandReasonRequired(command.Name) && String.IsNullOrEmpty(m_compliance.CommandReason))
 				throw new AuditTrailException(Properties.Resources.Exp_ReasonRequired);
 			}
 
@@ -166,7 +164,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 				bool enable = (bool)parameters[2];
 				if (enable)
 					{
-					CheckPreCommandCondition(e.Command as IComplianceLightCommand);
+					CheckPreCommandCondition(e.Command);
 					m_file.BeforeNew((string)parameters[0], (string)parameters[1], enable);
 					}
 				}
@@ -180,7 +178,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 				bool enable = ComplianceUtils.IsBatchAuditTrail((string)parameters[0], (string)parameters[1], ref batchHashCode, ref version);
 				if (enable)
 					{
-					CheckPreCommandCondition(e.Command as IComplianceLightCommand);
+					CheckPreCommandCondition(e.Command);
 					m_file.BeforeOpen((string)parameters[0], (string)parameters[1], (bool)parameters[2], batchHashCode, version);
 					}
 				}
@@ -189,12 +187,12 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 				// The check depends on whether the current batch is trailed. BeforeSaveAs is still
 				// called when it is not, because the new copy's state is decided there.
 				if (m_file.IsTrailing)
-					CheckPreCommandCondition(e.Command as IComplianceLightCommand);
+					CheckPreCommandCondition(e.Command);
 				parameters = e.Command.GetParameters(); // Path1, Path2, Comments, 
 				m_file.BeforeSaveAs((string)parameters[1], (string)parameters[2]);
 				}
 			else if (m_file.IsTrailing)
-				CheckPreCommandCondition(e.Command as IComplianceLightCommand);
+				CheckPreCommandCondition(e.Command);
 			}
 		}
 	}

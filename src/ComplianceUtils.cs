@@ -161,7 +161,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis.Quantitative.Compliance
 				byte[] decrypted = rsa.Decrypt(data, false);
 				// The decrypted bytes are read as UTF-16 little-endian.
 				UnicodeEncoding encoding = new UnicodeEncoding();
-				SecureString plainPassword = new SecureString(); ;
+				SecureString plainPassword = new SecureString();
 				foreach (char i in encoding.GetString(decrypted).ToCharArray())
 				{
 					plainPassword.AppendChar(i);
